@@ -289,7 +289,7 @@ public static class DiagnosticsRunner
                 Id = "wfp",
                 Title = "WFP scan",
                 Result = exported ? CheckResult.Pass : CheckResult.Skip,
-                Detail = $"netshExit={result.ExitCode}; openvpnHits={openVpnHits}; port53Mentions={port53}; allowLocalDnsResolvers={allowText}"
+                Detail = $"netshExit={result.ExitCode}; openvpnHits={openVpnHits}; port53Mentions={port53}; allowLocalDnsResolvers={allowText} ({detail})"
             };
         }
         catch (Exception ex)
