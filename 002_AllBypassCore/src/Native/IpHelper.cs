@@ -63,7 +63,8 @@ public static class IpHelper
         try
         {
             var routes = new List<RouteInfo>();
-            for (var i = 0; i < Marshal.ReadInt32(table); i++)
+            var count = Marshal.ReadInt32(table);
+            for (var i = 0; i < count; i++)
             {
                 var row = Marshal.PtrToStructure<ForwardRow>(table + 8 + i * Marshal.SizeOf<ForwardRow>());
                 routes.Add(new RouteInfo
