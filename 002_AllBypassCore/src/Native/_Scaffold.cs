@@ -18,4 +18,3 @@ public static class UdpTable { public static List<PortOwner> GetUdpPort53Owners(
 public static class OpenVpnSettings { public static bool AllowLocalDnsResolvers(out string detail) => throw new NotImplementedException(); }
 public sealed class NrptRule { public string Name { get; set; } = ""; public List<string>? Namespace { get; set; } public List<string> NameServers { get; set; } = new(); public string Comment { get; set; } = ""; }
 public static class NrptQuery { public static List<NrptRule> ListRules(bool effective) => throw new NotImplementedException(); }
-public static class ProxyBypassManager { public static bool Restore() => throw new NotImplementedException(); }
