@@ -11,7 +11,7 @@ public static class OpenVpnSettings
     /// </summary>
     public static bool AllowLocalDnsResolvers(out string detail)
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OpenVPN Connect", "config.json");
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "OpenVPN Connect", "config.json");
         try
         {
             var entry = Regex.Match(File.ReadAllText(path), "\"allowLocalDnsResolvers\"\\s*:\\s*[^,}\\r\\n]*");
