@@ -12,11 +12,16 @@ public class NativeTests
     public void Diagnose_InAnIsolatedNetworkNamespace_RunsAllSixChecks_AndFailsTheGate()
     {
         var cli = Path.Combine(AppContext.BaseDirectory, "AllBypass.Cli.dll");
-        var run = ProcessRunner.Run("unshare", $"-n sh -c \"ip link set lo up; exec dotnet '{cli}' diagnose\"", TimeSpan.FromMinutes(2));
+        var config = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(config, "OpenVPN Connect"));
+        File.WriteAllText(Path.Combine(config, "OpenVPN Connect", "config.json"), "{ \"allowLocalDnsResolvers\": false }");
+        var run = ProcessRunner.Run("unshare", $"-n sh -c \"ip link set lo up; XDG_CONFIG_HOME='{config}' exec dotnet '{cli}' diagnose\"", TimeSpan.FromMinutes(2));
+        Directory.Delete(config, recursive: true);
 
         Assert.Equal(2, run.ExitCode);
         foreach (var text in new[] { "=== 1. Adapters and routes ===", "=== 2. Direct-egress proof ===", "=== 3. Port 53 bind test ===",
-                     "=== 4. NRPT probe ===", "=== 5. WFP scan ===", "=== 6. Existing OpenVPN NRPT '.' rule ===", "Summary:", "GATE: FAIL" })
+                     "=== 4. NRPT probe ===", "=== 5. WFP scan ===", "=== 6. Existing OpenVPN NRPT '.' rule ===", "Summary:", "GATE: FAIL",
+                     "allowLocalDnsResolvers=false (\"allowLocalDnsResolvers\": false)" })
         {
             Assert.Contains(text, run.StdOut);
         }
