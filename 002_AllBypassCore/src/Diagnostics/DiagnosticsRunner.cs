@@ -385,8 +385,7 @@ public static class DiagnosticsRunner
 
     private static ProcessResult RunEncoded(string script)
     {
-        var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
-        return ProcessRunner.Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded, TimeSpan.FromSeconds(20));
+        return ProcessRunner.RunPowerShell(script);
     }
 
     private static int CountOccurrences(string text, string value, StringComparison comparison)

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 
 namespace AllBypass.Core.Native;
@@ -23,8 +22,7 @@ public static class NrptQuery
     {
         var script = (effective ? "Get-DnsClientNrptPolicy -Effective" : "Get-DnsClientNrptRule")
             + " | Select-Object Name,Namespace,NameServers,Comment | ConvertTo-Json -Compress";
-        var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
-        var result = ProcessRunner.Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded, TimeSpan.FromSeconds(20));
+        var result = ProcessRunner.RunPowerShell(script);
         if (result.ExitCode != 0)
         {
             throw new InvalidOperationException(result.StdErr.Trim());

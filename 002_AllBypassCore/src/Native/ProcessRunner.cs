@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace AllBypass.Core.Native;
 
@@ -50,4 +51,8 @@ public static class ProcessRunner
             return new ProcessResult { ExitCode = -1, StdErr = ex.Message };
         }
     }
+
+    /// <summary>Runs a PowerShell script, passed base64-encoded so that no quoting can break it.</summary>
+    public static ProcessResult RunPowerShell(string script) =>
+        Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)), TimeSpan.FromSeconds(20));
 }

@@ -64,9 +64,7 @@ public static class RestoreEngine
 
         foreach (var name in state.OwnedNrptRuleNames)
         {
-            var result = ProcessRunner.Run("powershell.exe",
-                $"-NoProfile -NonInteractive -Command \"Remove-DnsClientNrptRule -Name '{name.Replace("'", "''")}' -Force\"",
-                TimeSpan.FromSeconds(20));
+            var result = ProcessRunner.RunPowerShell($"Remove-DnsClientNrptRule -Name '{name.Replace("'", "''")}' -Force");
             if (result.ExitCode == 0)
             {
                 removed.Add("NRPT rule " + name);
