@@ -130,6 +130,7 @@ public class RuleValidatorTests
             (RuleType.DomainExact, "Bücher.example", "xn--bcher-kva.example"),
             (RuleType.Ip, "::ffff:198.51.100.7", "198.51.100.7"),
             (RuleType.Cidr, "2001:DB8::/32", "2001:db8::/32"),
+            (RuleType.Cidr, "::ffff:198.51.100.0/120", "198.51.100.0/24"),
             (RuleType.IpRange, "198.51.100.10 - 198.51.100.20", "198.51.100.10-198.51.100.20"),
         })
         {

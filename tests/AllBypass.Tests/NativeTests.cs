@@ -20,7 +20,7 @@ public class NativeTests
 
         Assert.Equal(2, run.ExitCode);
         foreach (var text in new[] { "=== 1. Adapters and routes ===", "=== 2. Direct-egress proof ===", "=== 3. Port 53 bind test ===",
-                     "=== 4. NRPT probe ===", "=== 5. WFP scan ===", "=== 6. Existing OpenVPN NRPT '.' rule ===", "Summary:", "GATE: FAIL",
+                     "=== 4. NRPT probe ===", "FAIL: probe listener did not receive a query.", "=== 5. WFP scan ===", "=== 6. Existing OpenVPN NRPT '.' rule ===", "Summary:", "GATE: FAIL",
                      "allowLocalDnsResolvers=false (\"allowLocalDnsResolvers\": false)" })
         {
             Assert.Contains(text, run.StdOut);

@@ -33,7 +33,7 @@ public class RecoveryTests
     }
 
     [Fact]
-    public async Task Restore_RemovesOwnedRoutes_ReportsNrptFailure_AndEmptiesTheLedger()
+    public async Task Restore_RemovesOwnedRoutes_ReportsNrptFailure_AndKeepsOnlyTheFailedRuleInTheLedger()
     {
         var path = RestoreEngine.DefaultStatePath;
         var routes = InstallOwnedRoutes("198.51.100.81", "198.51.100.82");
@@ -49,9 +49,12 @@ public class RecoveryTests
 
             var ledger = JsonSerializer.Deserialize<EngineState>(File.ReadAllText(path), JsonOptions.Indented)!;
             Assert.False(ledger.EngineOn);
+            Assert.Null(ledger.LastCleanShutdownUtc);
             Assert.Empty(ledger.OwnedRoutes);
-            Assert.Empty(ledger.OwnedNrptRuleNames);
-            Assert.Contains("Removed: nothing.", (await Cli.RunAsync("restore")).Out);
+            Assert.Equal(new[] { "AllBypassTest" }, ledger.OwnedNrptRuleNames);
+            var again = (await Cli.RunAsync("restore")).Out;
+            Assert.Contains("Removed: nothing.", again);
+            Assert.Contains("Failed: NRPT rule AllBypassTest: ", again);
         }
         finally
         {

@@ -146,10 +146,23 @@ public static class DiagnosticsRunner
             {
                 return Fail("direct-egress", "Direct egress", "CreateIpForwardEntry2 failed: " + addResult);
             }
-            added = new OwnedRoute { Prefix = prefix.ToString(), IfIndex = physical.IfIndex, NextHop = gateway.ToString() };
+            if (addResult == 0)
+            {
+                added = new OwnedRoute { Prefix = prefix.ToString(), IfIndex = physical.IfIndex, NextHop = gateway.ToString() };
+            }
             await Task.Delay(300, cancellationToken).ConfigureAwait(false);
 
-            var after = await FetchPublicIpAsync(null, cancellationToken).ConfigureAwait(false);
+            // fetch again through the routed address, not whatever the system resolver returns
+            using var pinned = new SocketsHttpHandler
+            {
+                ConnectCallback = async (context, token) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                    await socket.ConnectAsync(directAddresses[0], context.DnsEndPoint.Port, token).ConfigureAwait(false);
+                    return new NetworkStream(socket, ownsSocket: true);
+                }
+            };
+            var after = await FetchPublicIpAsync(pinned, cancellationToken).ConfigureAwait(false);
             raw.AppendLine($"Public IP after route: {after ?? "(unavailable)"}");
 
             var result = after != null && before != null && !after.Equals(before, StringComparison.Ordinal);
@@ -242,9 +255,9 @@ public static class DiagnosticsRunner
             raw.AppendLine("Add-DnsClientNrptRule: " + result.StdOut.Trim());
             if (result.ExitCode != 0) raw.AppendLine(result.StdErr.Trim());
 
-            // trigger a query via nslookup
-            var nslookup = ProcessRunner.Run("nslookup", "nrpt-probe.invalid 127.0.0.53", TimeSpan.FromSeconds(8));
-            raw.AppendLine("nslookup: " + nslookup.StdOut.Trim());
+            // trigger a query through the DNS client, which applies the NRPT (nslookup does not)
+            var lookup = RunEncoded("Resolve-DnsName -Name 'nrpt-probe.invalid' -DnsOnly");
+            raw.AppendLine("Resolve-DnsName: " + lookup.StdOut.Trim());
 
             await Task.WhenAny(receive, Task.Delay(3000, cancellationToken)).ConfigureAwait(false);
             raw.AppendLine(sawQuery ? "PASS: probe listener received a query." : "FAIL: probe listener did not receive a query.");

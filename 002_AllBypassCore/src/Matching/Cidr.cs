@@ -45,7 +45,10 @@ public readonly record struct IpPrefix(IPAddress Address, int PrefixLength)
         return (network & mask) == (candidate & mask);
     }
 
-    /// <summary>Parses <c>addr</c> or <c>addr/len</c>, unmapping an IPv4-mapped IPv6 address.</summary>
+    /// <summary>
+    /// Parses <c>addr</c> or <c>addr/len</c>, unmapping an IPv4-mapped IPv6 address with its length less 96
+    /// (a mapped prefix shorter than /96 is no IPv4 prefix and is refused).
+    /// </summary>
     public static bool TryParse(string? text, out IpPrefix prefix)
     {
         prefix = default;
@@ -63,6 +66,10 @@ public readonly record struct IpPrefix(IPAddress Address, int PrefixLength)
         var bits = address.AddressFamily == AddressFamily.InterNetwork ? 32 : 128;
         var length = bits;
         if (parts.Length == 2 && (!int.TryParse(parts[1], out length) || length < 0 || length > bits))
+        {
+            return false;
+        }
+        if (address.IsIPv4MappedToIPv6 && (length -= 96) < 0)
         {
             return false;
         }

@@ -10,7 +10,8 @@ namespace AllBypass.Core.Recovery;
 
 /// <summary>
 /// Emergency rollback from the ownership ledger: removes exactly the routes and NRPT rules that
-/// <see cref="EngineState"/> lists, then records a clean shutdown with the engine off.
+/// <see cref="EngineState"/> lists, then records the engine off, keeping what could not be removed for a later
+/// restore and marking a clean shutdown only when nothing failed.
 /// </summary>
 public static class RestoreEngine
 {
@@ -47,6 +48,7 @@ public static class RestoreEngine
 
         var removed = new List<string>();
         var failed = new List<string>();
+        var kept = new EngineState();
         foreach (var route in state.OwnedRoutes)
         {
             var code = IpPrefix.TryParse(route.Prefix, out var prefix) && IPAddress.TryParse(route.NextHop, out var nextHop)
@@ -59,6 +61,7 @@ public static class RestoreEngine
             else
             {
                 failed.Add($"route {route.Prefix} via {route.NextHop}: error {code}");
+                kept.OwnedRoutes.Add(route);
             }
         }
 
@@ -72,10 +75,12 @@ public static class RestoreEngine
             else
             {
                 failed.Add($"NRPT rule {name}: {result.StdErr.Trim()}");
+                kept.OwnedNrptRuleNames.Add(name);
             }
         }
 
-        File.WriteAllText(statePath, JsonSerializer.Serialize(new EngineState { LastCleanShutdownUtc = DateTimeOffset.UtcNow }, JsonOptions.Indented));
+        kept.LastCleanShutdownUtc = failed.Count == 0 ? DateTimeOffset.UtcNow : null;
+        File.WriteAllText(statePath, JsonSerializer.Serialize(kept, JsonOptions.Indented));
 
         var summary = new StringBuilder($"Restored from {statePath}.");
         summary.AppendLine();
