@@ -10,7 +10,7 @@ using AllBypass.Core.Native;
 namespace AllBypass.Core.Diagnostics;
 
 /// <summary>
-/// Phase 0 diagnostics. Each step checks a precondition that the design depends on.
+/// Feasibility diagnostics. Each step checks a precondition that the design depends on.
 /// </summary>
 public static class DiagnosticsRunner
 {
