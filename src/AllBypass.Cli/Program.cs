@@ -1,6 +1,8 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AllBypass.Core.Diagnostics;
+using AllBypass.Core.Dns;
 using AllBypass.Core.Ipc;
 using AllBypass.Core.Matching;
 using AllBypass.Core.Models;
@@ -196,11 +198,11 @@ internal static class Program
             }
         }
 
-        var query = AllBypass.Core.Dns.DnsResponseBuilder.BuildQuery(host, 1, (ushort)RandomNumberGenerator.GetInt32(1, 65535));
+        var query = DnsResponseBuilder.BuildQuery(host, 1, (ushort)RandomNumberGenerator.GetInt32(1, 65535));
         byte[]? answer;
         if (dns.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
-            var result = await AllBypass.Core.Dns.DnsTransport.QueryDohAsync(dns, query, CancellationToken.None).ConfigureAwait(false);
+            var result = await DnsTransport.QueryDohAsync(dns, query, CancellationToken.None).ConfigureAwait(false);
             if (!result.Ok)
             {
                 Console.Error.WriteLine($"No answer from {dns}: {result.Error}");
@@ -210,7 +212,7 @@ internal static class Program
         }
         else
         {
-            answer = await AllBypass.Core.Dns.DnsTransport.QueryUdpAsync(System.Net.IPAddress.Parse(dns), query, TimeSpan.FromSeconds(4), CancellationToken.None).ConfigureAwait(false);
+            answer = await DnsTransport.QueryUdpAsync(IPAddress.Parse(dns), query, TimeSpan.FromSeconds(4), CancellationToken.None).ConfigureAwait(false);
         }
 
         if (answer is null)
@@ -219,7 +221,7 @@ internal static class Program
             return 1;
         }
 
-        var addresses = AllBypass.Core.Dns.DnsTransport.ExtractAddresses(answer);
+        var addresses = DnsTransport.ExtractAddresses(answer);
         Console.WriteLine($"{host} via {dns} ({answer.Length} bytes): {(addresses.Count == 0 ? "(no A records)" : string.Join(", ", addresses))}");
         return addresses.Count > 0 ? 0 : 1;
     }
